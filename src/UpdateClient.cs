@@ -182,7 +182,7 @@ namespace UpdateClient
             services.Add( "engine1.ctl", ctl1 );
             services.Add( "engine2.ctl", ctl2 );
             services.Add( "gib.apk", gib );
-            services.Add( "sub.bin", scb );
+            services.Add( "scb.bin", scb );
 
             return services;
         }
@@ -269,6 +269,7 @@ namespace UpdateClient
                 || ( model.Equals( cmp_ries ) && !response.Server.Equals( "Ralvirix Ri-1000" ) ) )
             {
                 Trace.Write("Server Name not match");
+                response.Close();
                 return -1;
             }
             int status = (int)response.StatusCode;
@@ -312,6 +313,8 @@ namespace UpdateClient
             {
                 sr.Write(buffer, 0, readLen);
             }
+            sr.Close();
+            reader.Close();
             HttpWebResponse response = (HttpWebResponse)request.GetResponse();
             int status = (int)response.StatusCode;
             response.Close();

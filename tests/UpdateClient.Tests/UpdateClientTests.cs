@@ -81,14 +81,14 @@ public class UpdateClientTests
             "POST /update/firmwares/gib.apk", "POST /update/firmwares/scb.bin",
             "DELETE /update/session",
         }, Requests());
-        // The board file is announced as sub.bin and uploaded as scb.bin.
+        // Each file is announced under the slot name it is uploaded to.
         using JsonDocument session = JsonDocument.Parse(File.ReadAllText(Path.Combine(stubDir, "session.json")));
-        Assert.Equal(new[] { "engine1.ctl", "engine2.ctl", "gib.apk", "sub.bin" },
+        Assert.Equal(new[] { "engine1.ctl", "engine2.ctl", "gib.apk", "scb.bin" },
             session.RootElement.EnumerateObject().Select(slot => slot.Name));
         foreach ((string slot, string path) in files)
         {
             byte[] content = File.ReadAllBytes(path);
-            JsonElement announced = session.RootElement.GetProperty(slot == "scb.bin" ? "sub.bin" : slot);
+            JsonElement announced = session.RootElement.GetProperty(slot);
             Assert.Equal(content.Length, announced.GetProperty("Size").GetInt64());
             Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(content)), announced.GetProperty("Hash").GetString());
             Assert.Equal(content, File.ReadAllBytes(Path.Combine(stubDir, slot)));
