@@ -13,6 +13,7 @@ public sealed class Printer : IDisposable
     readonly string server;
     readonly string folder;
     readonly Task serving;
+    volatile bool stopping;
 
     // Usage: PrinterStub "<Server header value>" <folder>
     public static void Main(string[] args)
@@ -38,7 +39,7 @@ public sealed class Printer : IDisposable
         {
             HttpListenerContext context;
             try { context = await listener.GetContextAsync(); }
-            catch (Exception) when (!listener.IsListening) { return; }
+            catch (Exception) when (stopping) { return; }
             Answer(context.Request, context.Response);
         }
     }
@@ -71,6 +72,7 @@ public sealed class Printer : IDisposable
 
     public void Dispose()
     {
+        stopping = true;
         listener.Stop();
         serving.Wait();
         listener.Close();
