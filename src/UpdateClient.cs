@@ -61,7 +61,7 @@ namespace UpdateClient
         {
             this.serverIP = IP;
             this.model = model;
-            this.uri = "http://" + this.serverIP + ":8080";
+            this.uri = "http://" + this.serverIP + ":" + port;
         }
 
         private int start()
